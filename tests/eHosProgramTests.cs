@@ -8,7 +8,6 @@ using log4net;
 using log4net.Appender;
 using log4net.Repository;
 using NORLELIO.Application.Logging;
-using NORLELIO.eHospital.Application;
 using Xunit;
 
 namespace NORLELIO.eHospital.Application.Tests
