@@ -48,9 +48,9 @@ namespace NORLELIO.eHospital.Application
         if (sm.Open())
         {
           InstanceDir[] dirs = new InstanceDir[maxInstances];
-          // Slot search and claim happen under one mutex hold, so two copies starting together
-          // cannot take the same slot.
-          int index = sm.ReadAndWriteArray(dirs, 0, maxInstances, FindEmptySlot, list);
+          // Slot search and claim happen under one mutex hold, and the running copies are listed
+          // again inside it, so two copies starting together cannot take the same slot.
+          int index = sm.ReadAndWriteArray(dirs, 0, maxInstances, FindEmptySlot, (Func<List<Process>>)EnumProcesses);
           if (index != -1)
           {
             // Launch blocks until the application exits; only then is the slot zeroed so a later
@@ -128,11 +128,11 @@ namespace NORLELIO.eHospital.Application
     /// A slot is free when its ProcessID is 0 or names a process no longer running, which recovers
     /// slots left by copies that ended without clearing them. When no other copy runs, slot 0 is
     /// taken without checking the array. Returns the claimed index, or -1 when all slots are held
-    /// by live copies.
+    /// by live copies. data lists the running copies when called, so the list is taken under the lock.
     /// </summary>
     static int FindEmptySlot(InstanceDir[] array, int offset, int count, object data)
     {
-      List<Process> processes = data as List<Process>;
+      List<Process> processes = ((Func<List<Process>>)data)();
       int index = 0;
       if (processes.Count > 0)
       {

@@ -46,30 +46,36 @@ namespace NORLELIO.eHospital.Application.Tests
       int me = Process.GetCurrentProcess().Id;
       InstanceDir[] dirs = new InstanceDir[3];
       InstanceDir[] seen = new InstanceDir[3];
+      List<Process> running = new List<Process>();
+      Func<List<Process>> enumerate = () => running;
 
       // No other copy runs: slot 0, and the claim is visible to another view.
-      Assert.Equal(0, sm.ReadAndWriteArray(dirs, 0, 3, find, new List<Process>()));
+      Assert.Equal(0, sm.ReadAndWriteArray(dirs, 0, 3, find, enumerate));
       other.ReadArray(seen, 0, 3);
       Assert.Equal(me, seen[0].ProcessID);
       Assert.Equal(0, seen[0].DirID);
 
+      // The copy holding slot 0 started after the running copies were first listed: it is seen
+      // at claim time, so slot 0 is not handed out twice.
+      running.Add(Process.GetCurrentProcess());
+      Assert.Equal(1, sm.ReadAndWriteArray(dirs, 0, 3, find, enumerate));
+
       // Slot 1 is held by a process that no longer runs: it is taken back.
-      List<Process> live = new List<Process> { Process.GetCurrentProcess() };
       other.WriteItem(new InstanceDir { ProcessID = int.MaxValue, DirID = 1 }, 1);
-      Assert.Equal(1, sm.ReadAndWriteArray(dirs, 0, 3, find, live));
+      Assert.Equal(1, sm.ReadAndWriteArray(dirs, 0, 3, find, enumerate));
       other.ReadArray(seen, 0, 3);
       Assert.Equal(me, seen[1].ProcessID);
       Assert.Equal(1, seen[1].DirID);
 
       // Every slot is held by a live copy: refused.
       other.WriteItem(new InstanceDir { ProcessID = me, DirID = 2 }, 2);
-      Assert.Equal(-1, sm.ReadAndWriteArray(dirs, 0, 3, find, live));
+      Assert.Equal(-1, sm.ReadAndWriteArray(dirs, 0, 3, find, enumerate));
 
       // Release as Main does: the zeroed slot is free again.
       sm.WriteItem(new InstanceDir(), 1);
       other.ReadArray(seen, 0, 3);
       Assert.Equal(0, seen[1].ProcessID);
-      Assert.Equal(1, sm.ReadAndWriteArray(dirs, 0, 3, find, live));
+      Assert.Equal(1, sm.ReadAndWriteArray(dirs, 0, 3, find, enumerate));
       sm.Close();
       other.Close();
     }
