@@ -108,7 +108,6 @@ namespace NORLELIO.eHospital.Application
     public static List<Process> EnumProcesses()
     {
       List<Process> processList = new List<Process>();
-      int count = 0;
       Process currentProcess = Process.GetCurrentProcess();
       Process[] processes = Process.GetProcessesByName(currentProcess.ProcessName);
 
@@ -117,7 +116,6 @@ namespace NORLELIO.eHospital.Application
         if (process.Id != currentProcess.Id && process.MainModule.FileName == currentProcess.MainModule.FileName)
         {
           processList.Add(process);
-          count++;
         }
       }
 
