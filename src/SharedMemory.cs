@@ -14,7 +14,7 @@ namespace NORLELIO.eHospital.Application
     string smName;
     Mutex smLock;
     int smSize;
-    bool locked;
+    bool createdNew;
 
     MemoryMappedFile mmf;
     MemoryMappedViewAccessor accessor;
@@ -33,7 +33,7 @@ namespace NORLELIO.eHospital.Application
         accessor = mmf.CreateViewAccessor(0, smSize, MemoryMappedFileAccess.ReadWrite);
         // The mutex name is derived from the region name so every process using the same region
         // also takes the same lock.
-        smLock = new Mutex(false, smName + "SM_LOCK", out locked);
+        smLock = new Mutex(false, smName + "SM_LOCK", out createdNew);
       }
       catch
       {
